@@ -65,3 +65,15 @@ public sealed record ParentalCodeStatusResponse
     public bool Configured { get; init; }
     public string? Message { get; init; }
 }
+
+public sealed record ParentalCodeValidationResponse
+{
+    public bool Valid { get; init; }
+    public string? Message { get; init; }
+}
+
+public sealed record DeleteAccountResponse
+{
+    public bool Deleted { get; init; }
+    public string? Message { get; init; }
+}

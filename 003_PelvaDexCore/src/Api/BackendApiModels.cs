@@ -44,3 +44,50 @@ public sealed record FavoriteToggleResponse
     public string Message { get; init; }
     public long FavoritesCount { get; init; }
 }
+
+public sealed record FavoriteToggleRequest
+{
+    /// <summary>
+    /// A series is toggled by its series key; any other title by its entry id.
+    /// </summary>
+    public long? EntryId { get; init; }
+    public string? Name { get; init; }
+    public string? TvgLogo { get; init; }
+    public string? GroupTitle { get; init; }
+    public string? StreamUrl { get; init; }
+    public string? Kind { get; init; }
+    public string? SeriesKey { get; init; }
+    public string? SeriesTitle { get; init; }
+    public bool Favorite { get; init; }
+}
+
+public sealed record PlaybackResolveRequest
+{
+    public long? EntryId { get; init; }
+    public string? ProgramTitle { get; init; }
+    public string? ProgramStartAt { get; init; }
+    public string? ProgramEndAt { get; init; }
+}
+
+public sealed record PlaybackResolveResponse
+{
+    public bool Success { get; init; }
+    public string? StreamUrl { get; init; }
+    public string? Message { get; init; }
+}
+
+public sealed record CrashReportRequest
+{
+    public string? Report { get; init; }
+    public string? AppVersion { get; init; }
+    public string? DeviceModel { get; init; }
+    /// <summary>
+    /// The wire name is shared with other clients; this client sends its OS build in it.
+    /// </summary>
+    public string? AndroidApi { get; init; }
+}
+
+public sealed record CrashReportResponse
+{
+    public bool Saved { get; init; }
+}

@@ -1,0 +1,17 @@
+using Uno.UI.Hosting;
+
+namespace PelvaDex.App;
+
+internal static class Program
+{
+    [STAThread]
+    public static void Main(string[] args)
+    {
+        UnoPlatformHostBuilder.Create()
+            .App(() => new App())
+            .UseX11()
+            .UseLinuxFrameBuffer()
+            .Build()
+            .Run();
+    }
+}
