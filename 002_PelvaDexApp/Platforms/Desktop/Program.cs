@@ -7,6 +7,8 @@ internal static class Program
     [STAThread]
     public static void Main(string[] args)
     {
+        PelvaDex.App.Stubs.NetworkLevelExtension.Register();
+
         UnoPlatformHostBuilder.Create()
             .App(() => new App())
             .UseX11()

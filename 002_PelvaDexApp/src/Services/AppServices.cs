@@ -36,12 +36,13 @@ public sealed class AppServices
         // launches on one machine.
         DeviceKey = DeviceIdentity.DeviceKey(MachineIdentity.MachineGuid(), Settings);
 
-        // The final callback clears the stored device token when the API invokes it.
+        // The final callback clears the stored device token when the API invokes it, and polls
+        // again so a revoked device leaves the Shell for the pairing screen.
         Api = new HttpTvApi(
             AppConfig.BaseUrl,
             AppConfig.ApiToken,
             Settings.DeviceToken,
-            () => Settings.SetDeviceToken(null));
+            () => { Settings.SetDeviceToken(null); Session.Start(); });
 
         // The session persists newly issued device tokens through the settings store.
         Session = new SessionCoordinator(DeviceKey, Api, Settings.SetDeviceToken);

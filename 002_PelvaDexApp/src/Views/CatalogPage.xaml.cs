@@ -68,9 +68,9 @@ public sealed partial class CatalogPage : Page
         var coll = new IncrementalEntryCollection(async page =>
         {
             var result = await App.Services.Api.EntriesAsync(
-                App.Services.DeviceKey, page: page, pageSize: PageSize,
+                App.Services.DeviceKey, page: page, size: PageSize,
                 kind: kind, group: group,
-                isSeriesNode: kind == "movies"); // movies exclude container rows
+                collapse: kind == "movies"); // movies show one row per title, not per version
             if (!result.IsSuccess || result.Data == null)
                 throw new System.InvalidOperationException(result.Message);
             var data = result.Data;

@@ -90,7 +90,7 @@ public sealed partial class DetailsPage : Page
         }
         // Fetch the variant siblings by variant key.
         var result = await App.Services.Api.EntriesAsync(
-            App.Services.DeviceKey, offset: 0, limit: 24, kind: "movies", variantGroup: entry.VariantGroup);
+            App.Services.DeviceKey, page: 0, size: 24, kind: "movies", variantsOf: entry.VariantGroup);
         // The id check drops a late reply when the viewer has already navigated to another title
         // before this one finished loading.
         if (!result.IsSuccess || result.Data is not { Items.Count: > 1 } page

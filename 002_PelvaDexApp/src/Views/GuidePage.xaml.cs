@@ -102,9 +102,9 @@ public sealed partial class GuidePage : Page
         var day = GuideDay;
         var result = day > 0
             ? await App.Services.Api.GuideAsync(App.Services.DeviceKey, 4, 24, 160,
-                DayStartUtc(day), cancellationToken: default)
+                DayStartUtc(day), ct: default)
             : await App.Services.Api.GuideAsync(App.Services.DeviceKey, 4, 4, 160,
-                cancellationToken: default);
+                ct: default);
         // The spinner is cleared before the result is checked, so it also stops on failure.
         Busy.IsActive = false;
 

@@ -80,7 +80,7 @@ public sealed partial class SearchPage : Page
         // results behind it.
         ResultsGrid.ItemsSource = null;
 
-        var res = await App.Services.Api.EntriesAsync(App.Services.DeviceKey, search: term, pageSize: 100, isSearch: true);
+        var res = await App.Services.Api.EntriesAsync(App.Services.DeviceKey, query: term, size: 100, collapse: true);
         Busy.IsActive = false;
 
         if (!res.IsSuccess || res.Data is null)
