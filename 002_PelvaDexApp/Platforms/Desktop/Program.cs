@@ -8,6 +8,7 @@ internal static class Program
     public static void Main(string[] args)
     {
         PelvaDex.App.Stubs.NetworkLevelExtension.Register();
+        PelvaDex.App.Stubs.VlcMediaEngine.Register();
 
         UnoPlatformHostBuilder.Create()
             .App(() => new App())
