@@ -51,8 +51,9 @@ public sealed partial class ShellPage : Page
         SettingsStore settings = App.Services.Settings;
         if (!settings.ResumeLastChannelOnLaunch()) return;
         EntryItem? last = settings.LastLiveChannel();
-        // Nothing is played when no last channel was stored.
-        if (last != null) Services.Nav.Play(new PlaybackRequest { Entry = last });
+        // Nothing is played when no last channel was stored. The root frame is still navigating
+        // here, so the player is opened once that navigation has finished.
+        if (last != null) DispatcherQueue.TryEnqueue(() => Services.Nav.Play(new PlaybackRequest { Entry = last }));
     }
 
     // ---- shortcuts --------------------------------------------------
