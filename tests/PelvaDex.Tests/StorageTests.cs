@@ -1,3 +1,4 @@
+using PelvaDex.App.Services;
 using PelvaDex.Core.Api;
 using PelvaDex.Core.Storage;
 
@@ -37,6 +38,22 @@ public sealed class StorageTests : IDisposable
         Assert.True(reopened.ResumeLastChannelOnLaunch());
         Assert.Equal(9, reopened.LastLiveChannel()!.Id);
         Assert.Equal(720, reopened.VideoQualityCap());
+    }
+
+    [Fact]
+    public void DeviceTokenIsStoredProtectedAndATamperedBlobReadsAsNoToken()
+    {
+        var store = new JsonFileKeyValueStore(File_);
+        new SettingsStore(store, new DpapiSecretProtector()).SetDeviceToken("device-token-123");
+
+        var stored = store.Get("device_api_token")!;
+        Assert.DoesNotContain("device-token-123", stored);
+        Assert.Equal("device-token-123", new SettingsStore(new JsonFileKeyValueStore(File_), new DpapiSecretProtector()).DeviceToken());
+
+        var blob = Convert.FromBase64String(stored);
+        blob[^1] ^= 1;
+        store.Set("device_api_token", Convert.ToBase64String(blob));
+        Assert.Null(new SettingsStore(store, new DpapiSecretProtector()).DeviceToken());
     }
 
     [Fact]
