@@ -154,9 +154,8 @@ devices.MapGet("/home", (HttpContext ctx, string deviceKey, bool includeAdult = 
     var continuing = d.Progress.Where(p => p.Value.Resume > 0).OrderByDescending(p => p.Value.At)
         .Select(p => store.Catalog.FirstOrDefault(e => e.Id == p.Key)).OfType<EntryItem>()
         .Where(e => includeAdult || e.Adult != true).Select(e => store.View(d, e, b)).ToList();
-    var favorites = store.Rows(d, b, includeAdult, collapse)
-        .Where(r => d.Favorites.Contains(r.SeriesKey is { } k ? "series:" + k : r.Id.ToString()!)).ToList();
     var rows = store.Rows(d, b, includeAdult, collapse);
+    var favorites = rows.Where(r => d.Favorites.Contains(r.SeriesKey is { } k ? "series:" + k : r.Id.ToString()!)).ToList();
     return Results.Json(new HomeResponse
     {
         DeviceId = deviceKey,
@@ -283,18 +282,16 @@ devices.MapPost("/playback/resolve", (HttpContext ctx, string deviceKey, Playbac
 {
     var channel = store.Catalog.FirstOrDefault(e => e.Id == r.EntryId && e.Kind == EntryKinds.Live);
     var catchup = channel?.TvgId is { } tvg && store.Guides.TryGetValue(tvg, out var g) ? g.CatchupDays : 0;
+    var timed = DateTimeOffset.TryParse(r.ProgramStartAt, out var start) & DateTimeOffset.TryParse(r.ProgramEndAt, out var end);
     string? refuse = null;
     if (channel is null) refuse = "This channel is not in your playlist.";
     else if (catchup <= 0) refuse = "This channel has no catch-up.";
-    else if (!DateTimeOffset.TryParse(r.ProgramStartAt, out var start) || !DateTimeOffset.TryParse(r.ProgramEndAt, out var end) || end <= start)
-        refuse = "The programme's times are missing.";
+    else if (!timed || end <= start) refuse = "The programme's times are missing.";
     else if (end > DateTimeOffset.UtcNow) refuse = "This programme has not finished yet.";
     else if (start < DateTimeOffset.UtcNow.AddDays(-catchup)) refuse = $"This channel keeps only {catchup} days of catch-up.";
     if (refuse != null) return Results.Json(new PlaybackResolveResponse { Success = false, Message = refuse });
 
-    DateTimeOffset.TryParse(r.ProgramStartAt, out var from);
-    DateTimeOffset.TryParse(r.ProgramEndAt, out var to);
-    var url = store.View(d, channel!, BaseUrl(ctx.Request)).StreamUrl + $"?utc={from.ToUnixTimeSeconds()}&duration={(long)(to - from).TotalSeconds}";
+    var url = store.View(d, channel!, BaseUrl(ctx.Request)).StreamUrl + $"?utc={start.ToUnixTimeSeconds()}&duration={(long)(end - start).TotalSeconds}";
     return Results.Json(new PlaybackResolveResponse { Success = true, StreamUrl = url });
 }));
 

@@ -162,8 +162,6 @@ public sealed class Store
         return rows;
     }
 
-    public static string KindOf(EntryItem e) => e.SeriesKey != null ? EntryKinds.Series : e.Kind ?? string.Empty;
-
     // ---- EPG --------------------------------------------------------------
 
     /// <summary>
