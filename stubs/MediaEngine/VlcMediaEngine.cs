@@ -25,8 +25,7 @@ public sealed class VlcMediaEngine : IMediaPlayerExtension
     public static void Register()
     {
         LibVLCSharp.Shared.Core.Initialize();
-        ApiExtensibility.Register<UnoPlayer>(typeof(IMediaPlayerExtension), owner => new VlcMediaEngine(owner,
-            _libVlc ??= new LibVLC("--vout=dummy", "--aout=dummy", "--no-video-title-show", "--quiet")));
+        ApiExtensibility.Register<UnoPlayer>(typeof(IMediaPlayerExtension), owner => new VlcMediaEngine(owner));
     }
 
     // MediaPlaybackSession keeps these setters internal; the engine is the one that knows the values.
@@ -37,19 +36,21 @@ public sealed class VlcMediaEngine : IMediaPlayerExtension
     private static extern void SetPositionFromPlayer(MediaPlaybackSession session, TimeSpan value);
 
     private readonly UnoPlayer _owner;
-    private readonly LibVLC _vlcLib;
     private readonly VlcPlayer _vlc;
     private readonly DispatcherQueue? _ui = DispatcherQueue.GetForCurrentThread();
     private readonly Timer _positionTimer;
     private LibVLCSharp.Shared.Media? _media;
-    private bool _opened, _failed, _disposed, _playRequested;
+    private bool _opened;
+    private bool _failed;
+    private bool _disposed;
+    private bool _playRequested;
     private TimeSpan? _pendingSeek;
 
-    private VlcMediaEngine(UnoPlayer owner, LibVLC libVlc)
+    private VlcMediaEngine(UnoPlayer owner)
     {
         _owner = owner;
-        _vlcLib = libVlc;
-        _vlc = new VlcPlayer(libVlc);
+        _libVlc ??= new LibVLC("--vout=dummy", "--aout=dummy", "--no-video-title-show", "--quiet");
+        _vlc = new VlcPlayer(_libVlc);
         // LibVLC raises its events on its own thread and must not be called back from there.
         _vlc.Opening += (_, _) => OnUi(() => SetState(MediaPlaybackState.Opening));
         _vlc.Playing += (_, _) => OnUi(OnPlaying);
@@ -137,7 +138,7 @@ public sealed class VlcMediaEngine : IMediaPlayerExtension
         }
 
         SetState(MediaPlaybackState.Opening);
-        var media = _media = new LibVLCSharp.Shared.Media(_vlcLib, uri);
+        var media = _media = new LibVLCSharp.Shared.Media(_libVlc, uri);
         _vlc.Media = media;
         if (_playRequested) _vlc.Play();
         _ = ProbeAsync(media, uri);

@@ -2,13 +2,12 @@
 // PlatformNotSupportedException off Windows. Like DPAPI's current-user scope, it protects data with a
 // secret only this user can read: AES-GCM under a random key kept in a file with owner-only
 // permissions in the user's local data folder. The optional entropy is bound in as associated data,
-// so a blob only opens with the same entropy. LocalMachine scope is not used by the app.
+// so a blob only opens with the same entropy.
 namespace System.Security.Cryptography;
 
 public enum DataProtectionScope
 {
     CurrentUser = 0,
-    LocalMachine = 1,
 }
 
 public static class ProtectedData

@@ -1,4 +1,4 @@
-// Stand-in for the TV device API that Core's HttpTvApi calls (shared/BACKEND.md): every route it
+// Stand-in for the TV device API that Core's HttpTvApi calls (see the README): every route it
 // uses, the token rules, the /pair page that stands in for the web dashboard's sign-in, and the
 // media clips. Bound to 127.0.0.1 on the port of PELVADEX_STUB_PORT; the app token is
 // PELVADEX_API_TOKEN.
@@ -12,7 +12,8 @@ using QRCoder;
 
 var builder = WebApplication.CreateBuilder(args);
 var here = builder.Environment.ContentRootPath;
-var appToken = Environment.GetEnvironmentVariable("PELVADEX_API_TOKEN") ?? throw new InvalidOperationException("Set PELVADEX_API_TOKEN.");
+var appToken = Environment.GetEnvironmentVariable("PELVADEX_API_TOKEN")
+    ?? throw new InvalidOperationException("Set PELVADEX_API_TOKEN.");
 var port = Environment.GetEnvironmentVariable("PELVADEX_STUB_PORT") ?? "5080";
 var ingestSeconds = double.Parse(Environment.GetEnvironmentVariable("PELVADEX_STUB_INGEST_SECONDS") ?? "5");
 var store = new Store(Path.Combine(here, "data"), TimeSpan.FromSeconds(ingestSeconds));
@@ -48,15 +49,24 @@ bool Authorized(HttpRequest r, Device d, bool bootstrap)
 
 var devices = app.MapGroup("/api/tv/devices/{deviceKey}");
 
-// Resolves the device for a route and applies the token rule; the handler runs under the store's lock.
-Func<HttpContext, string, bool, Func<Device, IResult>, IResult> Guard = (ctx, key, bootstrap, handler) =>
+// Resolves the device for a route and applies the token rule, then, beyond the bootstrap routes, the
+// subscription rule; the handler runs under the store's lock.
+IResult Guard(HttpContext ctx, string key, bool bootstrap, Func<Device, IResult> handler)
 {
     var device = store.DeviceFor(key);
     lock (store.Gate)
     {
-        return Authorized(ctx.Request, device, bootstrap) ? handler(device) : Results.Json(new { message = "Not authorized" }, statusCode: 401);
+        if (!Authorized(ctx.Request, device, bootstrap))
+        {
+            return Results.Json(new { message = "Not authorized" }, statusCode: 401);
+        }
+        if (!bootstrap && !store.Entitled(device))
+        {
+            return Results.Json(new { message = "This device has no active subscription or trial." }, statusCode: 403);
+        }
+        return handler(device);
     }
-};
+}
 
 DeviceStatusResponse Status(string key, Device d)
 {
@@ -88,9 +98,11 @@ DeviceStatusResponse Status(string key, Device d)
     };
 }
 
+// The subscription belongs to the pairing and ends with it.
 void Unpair(Device d)
 {
     d.Token = null;
+    d.Entitlement = null;
     d.Email = null;
     d.Code = null;
     d.PlaylistReady = false;
@@ -119,7 +131,10 @@ devices.MapGet("/pairing-code", (HttpContext ctx, string deviceKey) => Guard(ctx
     });
 }));
 
-devices.MapGet("/status", (HttpContext ctx, string deviceKey) => Guard(ctx, deviceKey, true, d => Results.Json(Status(deviceKey, d))));
+devices.MapGet("/status", (HttpContext ctx, string deviceKey) => Guard(ctx, deviceKey, true, d =>
+{
+    return Results.Json(Status(deviceKey, d));
+}));
 
 devices.MapGet("/reset-pairing", (HttpContext ctx, string deviceKey) => Guard(ctx, deviceKey, true, d =>
 {
@@ -127,20 +142,23 @@ devices.MapGet("/reset-pairing", (HttpContext ctx, string deviceKey) => Guard(ct
     return Results.Json(Status(deviceKey, d));
 }));
 
-devices.MapPost("/crash", (HttpContext ctx, string deviceKey, CrashReportRequest report) => Guard(ctx, deviceKey, true, d =>
+devices.MapPost("/crash", (HttpContext ctx, string deviceKey, CrashReportRequest report) =>
+    Guard(ctx, deviceKey, true, d =>
 {
     var saved = !string.IsNullOrWhiteSpace(report.Report);
     if (saved)
     {
-        store.Crashes.Add(report);
-        app.Logger.LogWarning("Crash report from {Device} ({Version}): {First}", deviceKey, report.AppVersion, report.Report!.Split('\n')[0]);
+        // The log line is the record of each report.
+        app.Logger.LogWarning("Crash report from {Device} ({Version}): {First}",
+            deviceKey, report.AppVersion, report.Report!.Split('\n')[0]);
     }
     return Results.Json(new CrashReportResponse { Saved = saved });
 }));
 
 // ---- the paired device ----------------------------------------------------
 
-devices.MapGet("/home", (HttpContext ctx, string deviceKey, bool includeAdult = false, bool collapse = false) => Guard(ctx, deviceKey, false, d =>
+devices.MapGet("/home", (HttpContext ctx, string deviceKey, bool includeAdult = false, bool collapse = false) =>
+    Guard(ctx, deviceKey, false, d =>
 {
     var b = BaseUrl(ctx.Request);
     HomeSection Section(string kind, string title, List<EntryItem> rows) => new()
@@ -151,11 +169,14 @@ devices.MapGet("/home", (HttpContext ctx, string deviceKey, bool includeAdult = 
         Groups = rows.Select(r => r.GroupTitle).OfType<string>().Distinct().Order().ToList(),
         Items = rows.Take(20).ToList(),
     };
+    // Continue watching: the entries with a resume point, the most recently watched first.
     var continuing = d.Progress.Where(p => p.Value.Resume > 0).OrderByDescending(p => p.Value.At)
         .Select(p => store.Catalog.FirstOrDefault(e => e.Id == p.Key)).OfType<EntryItem>()
         .Where(e => includeAdult || e.Adult != true).Select(e => store.View(d, e, b)).ToList();
     var rows = store.Rows(d, b, includeAdult, collapse);
-    var favorites = rows.Where(r => d.Favorites.Contains(r.SeriesKey is { } k ? "series:" + k : r.Id.ToString()!)).ToList();
+    var favorites = rows
+        .Where(r => d.Favorites.Contains(r.SeriesKey is { } k ? "series:" + k : r.Id.ToString()!))
+        .ToList();
     return Results.Json(new HomeResponse
     {
         DeviceId = deviceKey,
@@ -175,15 +196,16 @@ devices.MapGet("/home", (HttpContext ctx, string deviceKey, bool includeAdult = 
     });
 }));
 
-devices.MapGet("/playlist/entries", (HttpContext ctx, string deviceKey, int page = 0, int size = 100, string? kind = null,
-    string? group = null, string? q = null, bool includeAdult = false, bool collapse = false, string? variantsOf = null,
-    int? dayOffset = null, int? hour = null) => Guard(ctx, deviceKey, false, d =>
+devices.MapGet("/playlist/entries", (HttpContext ctx, string deviceKey, int page = 0, int size = 100,
+    string? kind = null, string? group = null, string? q = null, bool includeAdult = false, bool collapse = false,
+    string? variantsOf = null, int? dayOffset = null, int? hour = null) => Guard(ctx, deviceKey, false, d =>
 {
     var b = BaseUrl(ctx.Request);
     IEnumerable<EntryItem> rows;
     if (variantsOf != null)
     {
-        rows = store.Catalog.Where(e => e.VariantGroup == variantsOf && (includeAdult || e.Adult != true)).Select(e => store.View(d, e, b));
+        rows = store.Catalog.Where(e => e.VariantGroup == variantsOf && (includeAdult || e.Adult != true))
+            .Select(e => store.View(d, e, b));
     }
     else if (dayOffset is { } days && hour is { } h)
     {
@@ -210,19 +232,29 @@ devices.MapGet("/playlist/entries", (HttpContext ctx, string deviceKey, int page
     });
 }));
 
-devices.MapGet("/playlist/series/{seriesKey}", (HttpContext ctx, string deviceKey, string seriesKey) => Guard(ctx, deviceKey, false, d =>
+devices.MapGet("/playlist/series/{seriesKey}", (HttpContext ctx, string deviceKey, string seriesKey) =>
+    Guard(ctx, deviceKey, false, d =>
 {
     var episodes = store.Catalog.Where(e => e.SeriesKey == seriesKey)
         .OrderBy(e => e.SeasonNumber ?? 1).ThenBy(e => e.EpisodeNumber ?? 0)
         .Select(e => store.View(d, e, BaseUrl(ctx.Request))).ToList();
-    return episodes.Count == 0
-        ? Results.NotFound()
-        : Results.Json(new PlaylistPageResponse { Kind = EntryKinds.Series, Size = episodes.Count, Count = episodes.Count, Items = episodes });
+    if (episodes.Count == 0)
+    {
+        return Results.NotFound();
+    }
+    return Results.Json(new PlaylistPageResponse
+    {
+        Kind = EntryKinds.Series,
+        Size = episodes.Count,
+        Count = episodes.Count,
+        Items = episodes,
+    });
 }));
 
-devices.MapGet("/playlist/guide", (HttpContext ctx, string deviceKey, int viewportHours = 4, int fetchHours = 4, int channelLimit = 160,
-    string? startUtc = null, bool includeAdult = false) => Guard(ctx, deviceKey, false, d =>
+devices.MapGet("/playlist/guide", (HttpContext ctx, string deviceKey, int viewportHours = 4, int fetchHours = 4,
+    int channelLimit = 160, string? startUtc = null, bool includeAdult = false) => Guard(ctx, deviceKey, false, d =>
 {
+    // The window starts at the given time, or now rounded down to the half hour.
     var now = DateTimeOffset.UtcNow;
     var start = startUtc != null && DateTimeOffset.TryParse(startUtc, out var s)
         ? s.ToUniversalTime()
@@ -246,30 +278,67 @@ devices.MapGet("/playlist/guide", (HttpContext ctx, string deviceKey, int viewpo
 
 devices.MapGet("/playlist/refresh", (HttpContext ctx, string deviceKey) => Guard(ctx, deviceKey, false, d =>
 {
-    if (d.Ingest?.State == IngestStates.Processing) return Results.Json(new { message = "A refresh is already running." }, statusCode: 409);
+    if (d.Ingest?.State == IngestStates.Processing)
+    {
+        return Results.Json(new { message = "A refresh is already running." }, statusCode: 409);
+    }
     var job = store.StartIngest(d);
     return Results.Json(new PlaylistRefreshResponse { JobId = job.Id, State = job.State, Message = "Refresh queued." });
 }));
 
-devices.MapGet("/playlist/refresh/jobs/{jobId:long}", (HttpContext ctx, string deviceKey, long jobId) => Guard(ctx, deviceKey, false, d =>
-    d.Ingest is { } job && job.Id == jobId
-        ? Results.Json(new PlaylistRefreshResponse { JobId = job.Id, State = job.State, Inserted = job.Inserted, Message = job.Message })
-        : Results.NotFound()));
-
-devices.MapGet("/metadata/lookup", (HttpContext ctx, string deviceKey, string name, string? kind = null) => Guard(ctx, deviceKey, false, d =>
+devices.MapGet("/playlist/refresh/jobs/{jobId:long}", (HttpContext ctx, string deviceKey, long jobId) =>
+    Guard(ctx, deviceKey, false, d =>
 {
-    var row = store.Metadata.FirstOrDefault(m => string.Equals(m.Title, name.Trim(), StringComparison.OrdinalIgnoreCase));
-    return Results.Json(row is null
-        ? new TitleMetadataResponse { Available = false }
-        : new TitleMetadataResponse { Available = true, Source = "stand-in table", Title = row.Title, Year = row.Year, Runtime = row.Runtime, ImdbRating = row.ImdbRating, ImdbId = row.ImdbId });
+    if (d.Ingest is not { } job || job.Id != jobId)
+    {
+        return Results.NotFound();
+    }
+    return Results.Json(new PlaylistRefreshResponse
+    {
+        JobId = job.Id,
+        State = job.State,
+        Inserted = job.Inserted,
+        Message = job.Message,
+    });
 }));
 
-devices.MapPost("/playback/progress", (HttpContext ctx, string deviceKey, PlaybackProgressRequest p) => Guard(ctx, deviceKey, false, d =>
+devices.MapGet("/metadata/lookup", (HttpContext ctx, string deviceKey, string name) => Guard(ctx, deviceKey, false, d =>
 {
-    if (p.EntryId is not { } id) return Results.BadRequest(new { message = "entryId is required." });
+    var row = store.Metadata
+        .FirstOrDefault(m => string.Equals(m.Title, name.Trim(), StringComparison.OrdinalIgnoreCase));
+    if (row is null)
+    {
+        return Results.Json(new TitleMetadataResponse { Available = false });
+    }
+    return Results.Json(new TitleMetadataResponse
+    {
+        Available = true,
+        Source = "stand-in table",
+        Title = row.Title,
+        Year = row.Year,
+        Runtime = row.Runtime,
+        ImdbRating = row.ImdbRating,
+        ImdbId = row.ImdbId,
+    });
+}));
+
+devices.MapPost("/playback/progress", (HttpContext ctx, string deviceKey, PlaybackProgressRequest p) =>
+    Guard(ctx, deviceKey, false, d =>
+{
+    if (p.EntryId is not { } id)
+    {
+        return Results.BadRequest(new { message = "entryId is required." });
+    }
+    // A completed title leaves Continue watching.
     if (p.Completed) d.Progress.Remove(id);
     else d.Progress[id] = (p.ResumeSeconds, p.DurationSeconds, DateTimeOffset.UtcNow);
-    return Results.Json(new PlaybackProgressResponse { Saved = true, Cleared = p.Completed, ResumeSeconds = p.Completed ? 0 : p.ResumeSeconds, DurationSeconds = p.DurationSeconds });
+    return Results.Json(new PlaybackProgressResponse
+    {
+        Saved = true,
+        Cleared = p.Completed,
+        ResumeSeconds = p.Completed ? 0 : p.ResumeSeconds,
+        DurationSeconds = p.DurationSeconds,
+    });
 }));
 
 devices.MapGet("/playback/clear", (HttpContext ctx, string deviceKey) => Guard(ctx, deviceKey, false, d =>
@@ -278,28 +347,43 @@ devices.MapGet("/playback/clear", (HttpContext ctx, string deviceKey) => Guard(c
     return Results.Json(new PlaybackProgressResponse { Cleared = true });
 }));
 
-devices.MapPost("/playback/resolve", (HttpContext ctx, string deviceKey, PlaybackResolveRequest r) => Guard(ctx, deviceKey, false, d =>
+devices.MapPost("/playback/resolve", (HttpContext ctx, string deviceKey, PlaybackResolveRequest r) =>
+    Guard(ctx, deviceKey, false, d =>
 {
     var channel = store.Catalog.FirstOrDefault(e => e.Id == r.EntryId && e.Kind == EntryKinds.Live);
     var catchup = channel?.TvgId is { } tvg && store.Guides.TryGetValue(tvg, out var g) ? g.CatchupDays : 0;
-    var timed = DateTimeOffset.TryParse(r.ProgramStartAt, out var start) & DateTimeOffset.TryParse(r.ProgramEndAt, out var end);
+    var timed = DateTimeOffset.TryParse(r.ProgramStartAt, out var start)
+        & DateTimeOffset.TryParse(r.ProgramEndAt, out var end);
+    // Catch-up: only a programme that has ended, on a channel with catch-up, within its catch-up days.
     string? refuse = null;
     if (channel is null) refuse = "This channel is not in your playlist.";
     else if (catchup <= 0) refuse = "This channel has no catch-up.";
     else if (!timed || end <= start) refuse = "The programme's times are missing.";
     else if (end > DateTimeOffset.UtcNow) refuse = "This programme has not finished yet.";
-    else if (start < DateTimeOffset.UtcNow.AddDays(-catchup)) refuse = $"This channel keeps only {catchup} days of catch-up.";
-    if (refuse != null) return Results.Json(new PlaybackResolveResponse { Success = false, Message = refuse });
+    else if (start < DateTimeOffset.UtcNow.AddDays(-catchup))
+        refuse = $"This channel keeps only {catchup} days of catch-up.";
+    if (refuse != null)
+    {
+        return Results.Json(new PlaybackResolveResponse { Success = false, Message = refuse });
+    }
 
-    var url = store.View(d, channel!, BaseUrl(ctx.Request)).StreamUrl + $"?utc={start.ToUnixTimeSeconds()}&duration={(long)(end - start).TotalSeconds}";
+    // The channel's stream with the programme's start and length.
+    var url = store.View(d, channel!, BaseUrl(ctx.Request)).StreamUrl
+        + $"?utc={start.ToUnixTimeSeconds()}&duration={(long)(end - start).TotalSeconds}";
     return Results.Json(new PlaybackResolveResponse { Success = true, StreamUrl = url });
 }));
 
-devices.MapPost("/favorites/toggle", (HttpContext ctx, string deviceKey, FavoriteToggleRequest r) => Guard(ctx, deviceKey, false, d =>
+devices.MapPost("/favorites/toggle", (HttpContext ctx, string deviceKey, FavoriteToggleRequest r) =>
+    Guard(ctx, deviceKey, false, d =>
 {
+    // A series is a favorite as a whole, by its key; anything else by its entry id.
     var key = !string.IsNullOrEmpty(r.SeriesKey) ? "series:" + r.SeriesKey : r.EntryId?.ToString();
-    if (key is null) return Results.BadRequest(new { message = "entryId or seriesKey is required." });
-    if (r.Favorite) d.Favorites.Add(key); else d.Favorites.Remove(key);
+    if (key is null)
+    {
+        return Results.BadRequest(new { message = "entryId or seriesKey is required." });
+    }
+    if (r.Favorite) d.Favorites.Add(key);
+    else d.Favorites.Remove(key);
     return Results.Json(new FavoriteToggleResponse
     {
         Favorite = r.Favorite,
@@ -311,27 +395,51 @@ devices.MapPost("/favorites/toggle", (HttpContext ctx, string deviceKey, Favorit
 bool SixDigits(string? code) => code is { Length: 6 } && code.All(char.IsAsciiDigit);
 
 devices.MapGet("/parental-code", (HttpContext ctx, string deviceKey) => Guard(ctx, deviceKey, false, d =>
-    Results.Json(new ParentalCodeStatusResponse { Configured = d.ParentalHash != null, Message = d.ParentalHash != null ? "A parental code is set." : "No parental code is set." })));
-
-devices.MapPut("/parental-code", (HttpContext ctx, string deviceKey, ParentalCodeRequest r) => Guard(ctx, deviceKey, false, d =>
 {
-    if (!SixDigits(r.Code)) return Results.Json(new ParentalCodeStatusResponse { Configured = d.ParentalHash != null, Message = "The code must be exactly 6 digits." }, statusCode: 400);
+    return Results.Json(new ParentalCodeStatusResponse
+    {
+        Configured = d.ParentalHash != null,
+        Message = d.ParentalHash != null ? "A parental code is set." : "No parental code is set.",
+    });
+}));
+
+devices.MapPut("/parental-code", (HttpContext ctx, string deviceKey, ParentalCodeRequest r) =>
+    Guard(ctx, deviceKey, false, d =>
+{
+    if (!SixDigits(r.Code))
+    {
+        var refused = new ParentalCodeStatusResponse
+        {
+            Configured = d.ParentalHash != null,
+            Message = "The code must be exactly 6 digits.",
+        };
+        return Results.Json(refused, statusCode: 400);
+    }
+    // Only a hash of the code is kept.
     d.ParentalHash = Store.Hash(r.Code);
     return Results.Json(new ParentalCodeStatusResponse { Configured = true, Message = "Parental code saved." });
 }));
 
-devices.MapPost("/parental-code/validate", (HttpContext ctx, string deviceKey, ParentalCodeRequest r) => Guard(ctx, deviceKey, false, d =>
+devices.MapPost("/parental-code/validate", (HttpContext ctx, string deviceKey, ParentalCodeRequest r) =>
+    Guard(ctx, deviceKey, false, d =>
 {
     var valid = d.ParentalHash != null && SixDigits(r.Code) && Store.Hash(r.Code) == d.ParentalHash;
-    return Results.Json(new ParentalCodeValidationResponse { Valid = valid, Message = valid ? "Code accepted." : d.ParentalHash == null ? "No parental code is set." : "Wrong code." });
+    return Results.Json(new ParentalCodeValidationResponse
+    {
+        Valid = valid,
+        Message = valid ? "Code accepted." : d.ParentalHash == null ? "No parental code is set." : "Wrong code.",
+    });
 }));
 
+// The account and its other devices, favorites and history stay; this device leaves it.
 devices.MapPost("/account/delete", (HttpContext ctx, string deviceKey) => Guard(ctx, deviceKey, false, d =>
 {
     Unpair(d);
-    d.Favorites.Clear();
-    d.Progress.Clear();
-    return Results.Json(new DeleteAccountResponse { Deleted = true, Message = "This device was removed from your account." });
+    return Results.Json(new DeleteAccountResponse
+    {
+        Deleted = true,
+        Message = "This device was removed from your account.",
+    });
 }));
 
 // ---- the web dashboard's stand-in ---------------------------------------------
@@ -353,9 +461,14 @@ app.MapPost("/pair", (HttpContext ctx) =>
     var email = form["email"].ToString().Trim();
     lock (store.Gate)
     {
-        var device = store.Devices.Values.FirstOrDefault(d => !d.Paired && d.Code == code && d.CodeExpiresAt > DateTimeOffset.UtcNow);
+        var device = store.Devices.Values
+            .FirstOrDefault(d => !d.Paired && d.Code == code && d.CodeExpiresAt > DateTimeOffset.UtcNow);
         if (device is null || email.Length == 0)
-            return Results.Content("<!doctype html><p>That code is not valid or has expired.</p><p><a href=\"/pair\">Try again</a></p>", "text/html", statusCode: 400);
+        {
+            const string invalid =
+                "<!doctype html><p>That code is not valid or has expired.</p><p><a href=\"/pair\">Try again</a></p>";
+            return Results.Content(invalid, "text/html", statusCode: 400);
+        }
         device.Email = email;
         device.Token = Convert.ToHexString(RandomNumberGenerator.GetBytes(24));
         device.Code = null;
@@ -380,7 +493,9 @@ app.MapPost("/test/devices/{deviceKey}/entitlement", (string deviceKey, Entitlem
     lock (store.Gate)
     {
         d.Entitlement = r;
-        if (d.Paired && store.Entitled(d) && !d.PlaylistReady && d.Ingest?.State != IngestStates.Processing) store.StartIngest(d);
+        // The first entitlement of a pairing starts its playlist's ingest.
+        var ingesting = d.Ingest?.State == IngestStates.Processing;
+        if (d.Paired && store.Entitled(d) && !d.PlaylistReady && !ingesting) store.StartIngest(d);
         return Results.Json(Status(deviceKey, d));
     }
 });

@@ -61,7 +61,6 @@ public sealed class Store
     public Dictionary<string, ChannelGuide> Guides { get; }
     public List<MetadataRow> Metadata { get; }
     public Dictionary<string, Device> Devices { get; } = new();
-    public List<CrashReportRequest> Crashes { get; } = new();
 
     private T Read<T>(string file) =>
         JsonSerializer.Deserialize<T>(File.ReadAllText(Path.Combine(_dataDir, file)), Json)!;
@@ -143,11 +142,11 @@ public sealed class Store
     }
 
     /// <summary>Rows for listings: series folded into one row each, versions folded when collapsing.</summary>
-    public List<EntryItem> Rows(Device d, string baseUrl, bool includeAdult, bool collapse, IEnumerable<EntryItem>? source = null)
+    public List<EntryItem> Rows(Device d, string baseUrl, bool includeAdult, bool collapse)
     {
         var rows = new List<EntryItem>();
         var seen = new HashSet<string>();
-        foreach (var e in source ?? Catalog)
+        foreach (var e in Catalog)
         {
             if (e.Adult == true && !includeAdult) continue;
             if (e.SeriesKey is { } key)
