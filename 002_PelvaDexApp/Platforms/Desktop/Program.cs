@@ -9,6 +9,9 @@ internal static class Program
     {
         PelvaDex.App.Stubs.NetworkLevelExtension.Register();
         PelvaDex.App.Stubs.VlcMediaEngine.Register();
+        // Uno's Skia renderer repaints only the regions it records as changed, and a collapsed template
+        // part (the offline banner's) records none, so the window keeps showing it: repaint in full.
+        Environment.SetEnvironmentVariable("UNO_FORCE_FULL_REPAINT", "1");
 
         UnoPlatformHostBuilder.Create()
             .App(() => new App())

@@ -5,6 +5,7 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media.Animation;
 using PelvaDex.App.Services;
 using PelvaDex.Core.Api;
+using PelvaDex.Core.Domain;
 using PelvaDex.Core.Storage;
 using NavigationViewItem = Microsoft.UI.Xaml.Controls.NavigationViewItem;
 using Page = Microsoft.UI.Xaml.Controls.Page;
@@ -25,12 +26,21 @@ public sealed partial class ShellPage : Page
         // Registers the frame before the first Navigate so navigation requests made while HomePage
         // loads have a target.
         Services.Nav.Content = ContentFrame;
+        // The back arrow is enabled while the content frame has a page to go back to.
+        ContentFrame.Navigated += (_, _) => NavView.IsBackEnabled = ContentFrame.CanGoBack;
         ContentFrame.Navigate(typeof(HomePage));
 
         // Connectivity shows a banner rather than an error wall - the user
         // is told exactly why the app is quiet, once.
         Services.Connectivity.Changed += online =>
             DispatcherQueue.TryEnqueue(() => OfflineBar.IsOpen = !online);
+
+        // The root frame keeps one Shell through trips to the player. Leaving Ready ends this Shell:
+        // it leaves the frame's cache, so the next Ready opens a new Shell that loads afresh.
+        App.Services.Session.StateChanged += state => DispatcherQueue.TryEnqueue(() =>
+        {
+            if (state is not DeviceState.Ready) NavigationCacheMode = NavigationCacheMode.Disabled;
+        });
     }
 
     protected override void OnNavigatedTo(Microsoft.UI.Xaml.Navigation.NavigationEventArgs e)
@@ -94,8 +104,9 @@ public sealed partial class ShellPage : Page
             "search" => typeof(SearchPage),
             _ => null
         };
-        // Unknown or missing tags leave the current page in place.
-        if (pageType == null) return;
+        // Unknown or missing tags leave the current page in place, and so does the Home item's first
+        // selection, since the constructor has opened Home already.
+        if (pageType == null || (pageType == typeof(HomePage) && ContentFrame.Content is HomePage)) return;
         if (pageType == typeof(CatalogPage))
             ContentFrame.Navigate(typeof(CatalogPage), tag == "movies" ? "movies" : "series");
         else
