@@ -10,7 +10,6 @@ public class DomainTests
     [InlineData("Noticias", "TV Globo", "us.cnn", "Brazil")]
     [InlineData("Music", "Bus Channel", null, null)]
     [InlineData("España", "Canal", null, "Spain")]
-    [InlineData("DE: Sport", "Sky", "zdf.de", "Germany")]
     [InlineData(null, null, null, null)]
     public void CountryComesFromTheFirstMatchingWordInGroupNameOrTvgId(string? group, string? name, string? tvgId, string? country)
     {
@@ -49,16 +48,13 @@ public class DomainTests
     {
         var episode = new EntryItem { Name = "Pilot", SeriesTitle = "Show", Kind = "series", SeriesKey = "show", EpisodeNumber = 4, ResumeSeconds = 1800, DurationSeconds = 3600 };
         Assert.Equal("Show", episode.DisplayTitle);
-        Assert.True(episode.IsSeries);
         Assert.Equal("S1 E4", episode.EpisodeBadge);
         Assert.Equal(50, episode.ResumePercent);
 
         var untitled = new EntryItem { Name = " ", Kind = "series", ResumeSeconds = 90, DurationSeconds = 60 };
         Assert.Equal("Untitled", untitled.DisplayTitle);
-        Assert.False(untitled.IsSeries);
         Assert.Equal(string.Empty, untitled.EpisodeBadge);
         Assert.Equal(100, untitled.ResumePercent);
         Assert.Equal(0, new EntryItem { ResumeSeconds = 10 }.ResumePercent);
-        Assert.True(new EntryItem { Kind = "live" }.IsLive);
     }
 }

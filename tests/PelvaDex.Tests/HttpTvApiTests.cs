@@ -83,6 +83,21 @@ public class HttpTvApiTests
             server.Requests[1].Query);
     }
 
+    [Fact]
+    public async Task JsonCallsSendTheirBodyWithTheirMethodAndPath()
+    {
+        var sent = new List<(HttpMethod, string, string)>();
+        var server = new FakeServer(r =>
+        {
+            sent.Add((r.Method, r.RequestUri!.AbsolutePath, r.Content!.ReadAsStringAsync().Result));
+            return FakeServer.Json("{}");
+        });
+
+        await server.Api(() => "t").SetParentalCodeAsync("D", "123456");
+
+        Assert.Equal((HttpMethod.Put, "/api/tv/devices/D/parental-code", """{"code":"123456"}"""), sent.Single());
+    }
+
     [Theory]
     [InlineData(HttpStatusCode.NotFound, "", "Not found on the server.")]
     [InlineData(HttpStatusCode.TooManyRequests, "", "Server busy, try again shortly.")]

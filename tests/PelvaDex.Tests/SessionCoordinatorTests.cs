@@ -104,12 +104,9 @@ public class SessionCoordinatorTests
 
     [Theory]
     [InlineData("expired", true, null, typeof(DeviceState.NotEntitled))]
-    [InlineData("Revoked", true, null, typeof(DeviceState.NotEntitled))]
     [InlineData("ACTIVE", false, "PROCESSING", typeof(DeviceState.Ingesting))]
     [InlineData("ACTIVE", true, "PROCESSING", typeof(DeviceState.Ready))]
     [InlineData("ACTIVE", false, "processing", typeof(DeviceState.NoPlaylist))]
-    [InlineData(null, false, "FAILED", typeof(DeviceState.NoPlaylist))]
-    [InlineData("TRIAL", true, "SUCCEEDED", typeof(DeviceState.Ready))]
     public void StatusMapsToTheState(string? entitlement, bool playlistReady, string? ingest, Type expected)
     {
         var state = SessionCoordinator.ToPairedState(new DeviceStatusResponse

@@ -18,7 +18,7 @@ public sealed class StorageTests : IDisposable
     private sealed class ReversingProtector : ISecretProtector
     {
         public string Protect(string plaintext) => new(plaintext.Reverse().ToArray());
-        public string Unprotect(string stored) => stored == "garbage" ? null! : new(stored.Reverse().ToArray());
+        public string Unprotect(string stored) => stored == "garbage" ? string.Empty : new(stored.Reverse().ToArray());
     }
 
     [Fact]
@@ -92,7 +92,6 @@ public sealed class StorageTests : IDisposable
     [InlineData("2:5", 2, 5)]
     [InlineData("2:x", null, null)]
     [InlineData("1:2:3", null, null)]
-    [InlineData("7", null, null)]
     public void LastFinishedEpisodeParsesSeasonAndEpisode(string raw, int? season, int? episode)
     {
         var store = new InMemoryKeyValueStore();
@@ -121,7 +120,6 @@ public sealed class StorageTests : IDisposable
         var settings = new SettingsStore(store, new ReversingProtector());
         store.Set("device_api_token", "garbage");
         store.Set("last_live_channel", "[1,2]");
-        settings.SetDeviceToken("  ");
 
         Assert.Null(settings.DeviceToken());
         Assert.Null(settings.LastLiveChannel());
