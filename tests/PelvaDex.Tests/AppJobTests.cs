@@ -178,7 +178,11 @@ public sealed class AppJobTests : IClassFixture<PairedApp>
     {
         var api = await _app.DeviceApiAsync();
         await api.SaveProgressAsync(_app.DeviceKey, new PlaybackProgressRequest { EntryId = 103, ResumeSeconds = 10, DurationSeconds = 40 });
-        await Open(HomeY);
+        // Home afresh, so that Continue watching starts with the resume point just saved.
+        var homes = _app.Requests("/home?");
+        await Open(SearchY);
+        await _app.Click(MenuX, HomeY);
+        await _app.Answered("/home?", homes);
         await _app.Click(389, 82);
         var clips = _app.Requests("/media/movie.mp4");
         await _app.Click(407, 229);
