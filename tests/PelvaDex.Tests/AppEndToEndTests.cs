@@ -33,5 +33,7 @@ public sealed class AppEndToEndTests : IDisposable
         // A trial opens the gate: the playlist is prepared, the Shell opens and Home loads.
         await _app.EntitleAsync("""{"status":"TRIAL","trialDaysLeft":3}""");
         await _app.Answered($"/api/tv/devices/{_app.DeviceKey}/home");
+        await Task.Delay(3000);
+        Assert.Equal(1, _app.Requests("/home"));
     }
 }

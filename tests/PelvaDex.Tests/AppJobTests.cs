@@ -216,5 +216,11 @@ public sealed class AppJobTests : IClassFixture<PairedApp>
         await _app.Click(396, 383);
         await _app.Answered("/reset-pairing - 200");
         await _app.Answered("/pairing-code", codes);
+
+        // Paired again, with a subscription again: a new Shell loads Home afresh.
+        var homes = _app.Requests("/home?");
+        await _app.PairAsync("another@example.com");
+        await _app.EntitleAsync("""{"status":"TRIAL","trialDaysLeft":5}""");
+        await _app.Answered("/home?", homes);
     }
 }
