@@ -26,7 +26,7 @@ public sealed class AppRun : IDisposable
     public string BaseUrl { get; private set; } = "";
     public string DeviceKey { get; private set; } = "";
     public HttpTvApi Api => new(BaseUrl, AppToken);
-    public HttpClient Http { get; } = new();
+    private readonly HttpClient _http = new();
 
     public void Dispose()
     {
@@ -35,7 +35,7 @@ public sealed class AppRun : IDisposable
             try { p.Kill(entireProcessTree: true); } catch (InvalidOperationException) { }
             p.Dispose();
         }
-        Http.Dispose();
+        _http.Dispose();
         if (Directory.Exists(Home)) Directory.Delete(Home, true);
     }
 
@@ -132,7 +132,7 @@ public sealed class AppRun : IDisposable
     public async Task PairAsync(string email)
     {
         var code = (await Api.PairingCodeAsync(DeviceKey)).Data!.Code;
-        var paired = await Http.PostAsync(BaseUrl + "/pair",
+        var paired = await _http.PostAsync(BaseUrl + "/pair",
             new FormUrlEncodedContent(new Dictionary<string, string> { ["code"] = code, ["email"] = email }));
         Assert.True(paired.IsSuccessStatusCode);
     }
@@ -140,7 +140,7 @@ public sealed class AppRun : IDisposable
     /// <summary>The stand-in's test-only entitlement route.</summary>
     public async Task EntitleAsync(string json)
     {
-        var grant = await Http.PostAsync($"{BaseUrl}/test/devices/{DeviceKey}/entitlement", new StringContent(json, Encoding.UTF8, "application/json"));
+        var grant = await _http.PostAsync($"{BaseUrl}/test/devices/{DeviceKey}/entitlement", new StringContent(json, Encoding.UTF8, "application/json"));
         Assert.True(grant.IsSuccessStatusCode);
     }
 
