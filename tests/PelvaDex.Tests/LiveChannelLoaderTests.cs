@@ -46,6 +46,20 @@ public class LiveChannelLoaderTests
         Assert.All(server.Requests, r => Assert.Contains("kind=live", r.Query));
     }
 
+    [Fact]
+    public async Task AServerThatRepeatsTheSameChannelsStopsAtTheCap()
+    {
+        // Every page says there is more but brings only channel 1 again; after the cap's pages it is refused.
+        var calls = 0;
+        var server = new FakeServer(_ => ++calls > 1000 ? FakeServer.Json("", HttpStatusCode.Forbidden) : FakeServer.Json(Page(0, 2, 1)));
+
+        var batches = await Load(server);
+
+        Assert.Null(batches[^1].Error);
+        Assert.Equal(1, batches[^1].Loaded);
+        Assert.Equal(LiveChannelLoader.MaxChannels / LiveChannelLoader.PageSize, calls);
+    }
+
     [Theory]
     [InlineData(HttpStatusCode.InternalServerError, true)]
     [InlineData(HttpStatusCode.TooManyRequests, true)]

@@ -39,9 +39,10 @@ public static class LiveChannelLoader
         if (!page.HasMore || page.Items.Count == 0) yield break;
 
         int next = 1; // next page not yet requested
-        // The cap is checked only between windows, so merged can overshoot by up to
-        // ConcurrentPages pages (1,500 items).
-        while (merged < MaxChannels)
+        // The cap counts the rows requested, not the channels merged, so an upstream that repeats
+        // the same channels still stops. It is checked only between windows, so up to
+        // ConcurrentPages-1 pages past it can be requested.
+        while ((long)next * PageSize < MaxChannels)
         {
             ct.ThrowIfCancellationRequested();
             // Window: page `next` plus up to ConcurrentPages-1 tail pages.
