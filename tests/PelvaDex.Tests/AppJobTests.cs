@@ -110,6 +110,33 @@ public sealed class AppJobTests : IClassFixture<PairedApp>
     }
 
     [Fact]
+    public async Task GuideDayPickedWhileAnotherDayLoadsIsTheOneShown()
+    {
+        await Open(GuideY);
+        await _app.Click(596, 40);
+        await _app.Click(567, 22);
+        var todays = _app.Requests("fetchHours=4");
+        var pastDays = _app.Requests("fetchHours=24");
+        _app.Slow = "fetchHours=24";
+        await _app.Click(596, 40);
+        await _app.Click(567, 86);
+        await _app.Click(596, 40);
+        await _app.Click(567, 22);
+
+        // Today is asked for while yesterday is still on its way, and yesterday's late answer is not shown.
+        await _app.Answered("fetchHours=4", todays);
+        await _app.Answered("fetchHours=24", pastDays);
+        _app.Slow = null;
+        await Task.Delay(1000);
+        var resolved = _app.Requests("playback/resolve");
+        var clips = _app.Requests("/media/live.mp4");
+        await _app.Click(650, 125);
+        await _app.Answered("/media/live.mp4", clips);
+        Assert.Equal(resolved, _app.Requests("playback/resolve"));
+        await LeavePlayer();
+    }
+
+    [Fact]
     public async Task CatalogCategoryAsksForThatGroup()
     {
         await Open(MoviesY);
@@ -171,6 +198,25 @@ public sealed class AppJobTests : IClassFixture<PairedApp>
 
         await _app.Answered("q=road", searches);
         Assert.Equal("road", _app.Setting("recent_searches"));
+    }
+
+    [Fact]
+    public async Task SearchShowsTheNewestTermWhenAnEarlierAnswerComesLate()
+    {
+        await Open(SearchY);
+        await _app.Click(600, 41);
+        _app.Slow = "q=harbor";
+        await _app.Key("ctrl+a");
+        await _app.Type("harbor");
+        await _app.Key("ctrl+a");
+        await _app.Type("fix");
+        await _app.Answered("q=harbor");
+        _app.Slow = null;
+        await Task.Delay(1000);
+
+        await _app.Click(389, 103);
+        await _app.Answered("metadata/lookup?name=Quick%20Fix");
+        Assert.Equal(0, _app.Requests("metadata/lookup?name=Harbor"));
     }
 
     [Fact]

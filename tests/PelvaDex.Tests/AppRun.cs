@@ -28,6 +28,11 @@ public sealed class AppRun : IDisposable
     public HttpTvApi Api => new(BaseUrl, AppToken);
     private readonly HttpClient _http = new();
 
+    /// <summary>The app's line to the stand-in: it passes every request on, and holds back for a few
+    /// seconds those whose path and query hold <see cref="Slow"/>, as a slow network would.</summary>
+    private readonly HttpListener _line = new();
+    public string? Slow { get; set; }
+
     public void Dispose()
     {
         foreach (var p in _processes)
@@ -35,6 +40,7 @@ public sealed class AppRun : IDisposable
             try { p.Kill(entireProcessTree: true); } catch (InvalidOperationException) { }
             p.Dispose();
         }
+        _line.Close();
         _http.Dispose();
         if (Directory.Exists(Home)) Directory.Delete(Home, true);
     }
@@ -97,17 +103,41 @@ public sealed class AppRun : IDisposable
         await Eventually("Xvfb", () => { lock (displayOut) _display = displayOut.ToString().Trim(); return _display.Length > 0; });
 
         await Eventually("the stand-in", () => { lock (_serverLog) return _serverLog.ToString().Contains("Now listening"); });
+        port.Start();
+        var line = $"http://127.0.0.1:{((IPEndPoint)port.LocalEndpoint).Port}";
+        port.Stop();
+        _line.Prefixes.Add(line + "/");
+        _line.Start();
+        _ = Task.Run(async () => { while (true) _ = Relay(await _line.GetContextAsync()); });
         Directory.CreateDirectory(Home);
         Start("dotnet", Path.Combine("bin", config, "net10.0-desktop", "PelvaDex.App.dll"), Path.Combine(_root, "002_PelvaDexApp"), new Dictionary<string, string?>
         {
             ["DISPLAY"] = ":" + _display,
             ["HOME"] = Home,
             ["XDG_DATA_HOME"] = null,
-            ["PELVADEX_API_BASE_URL"] = BaseUrl,
+            ["PELVADEX_API_BASE_URL"] = line,
             ["PELVADEX_API_TOKEN"] = AppToken,
         });
         await Eventually("a pairing code request", () => Requests("/pairing-code") > 0);
         DeviceKey = Setting("device_key_fallback")!.ToUpperInvariant();
+    }
+
+    private async Task Relay(HttpListenerContext context)
+    {
+        var target = context.Request.RawUrl!;
+        if (Slow is { } slow && target.Contains(slow)) await Task.Delay(TimeSpan.FromSeconds(5));
+        using var request = new HttpRequestMessage(new HttpMethod(context.Request.HttpMethod), BaseUrl + target);
+        request.Headers.TryAddWithoutValidation("X-Api-Token", context.Request.Headers["X-Api-Token"]);
+        if (context.Request.HasEntityBody)
+        {
+            request.Content = new StreamContent(context.Request.InputStream);
+            request.Content.Headers.TryAddWithoutValidation("Content-Type", context.Request.ContentType);
+        }
+        using var answer = await _http.SendAsync(request);
+        context.Response.StatusCode = (int)answer.StatusCode;
+        context.Response.ContentType = answer.Content.Headers.ContentType?.ToString();
+        await answer.Content.CopyToAsync(context.Response.OutputStream);
+        context.Response.Close();
     }
 
     /// <summary>How many requests the stand-in has answered whose log line holds <paramref name="fragment"/>.</summary>

@@ -34,7 +34,8 @@ public sealed partial class GuidePage : Page
 
     private DateTimeOffset _windowStart;
     private bool _nowLoaded;
-    private bool _loadingNow;
+    // The guide day whose load is in flight, or -1 when none is.
+    private int _loadingDay = -1;
     private bool _syncingScroll;
 
     public GuidePage()
@@ -75,20 +76,25 @@ public sealed partial class GuidePage : Page
     private async Task LoadNowGuideAsync()
     {
         // Setting SelectedIndex in the constructor raises the pickers' SelectionChanged handlers,
-        // and OnNavigatedTo also loads. Overlapping calls return here, so only one request runs at
-        // a time.
-        if (_loadingNow)
+        // and OnNavigatedTo also loads. Overlapping calls for the day already loading return here,
+        // so only one request runs for it; another day starts its own load, and the older load
+        // drops its result.
+        var day = GuideDay;
+        if (_loadingDay == day)
         {
             return;
         }
-        _loadingNow = true;
+        _loadingDay = day;
         try
         {
             await LoadNowGuideCoreAsync();
         }
         finally
         {
-            _loadingNow = false;
+            if (_loadingDay == day)
+            {
+                _loadingDay = -1;
+            }
         }
     }
 
@@ -96,6 +102,10 @@ public sealed partial class GuidePage : Page
     {
         Busy.IsActive = true;
         EmptyText.Visibility = Visibility.Collapsed;
+        // The previous day's grid goes at once, so a failed or empty load shows no stale programmes.
+        RulerHost.Children.Clear();
+        LabelsHost.Children.Clear();
+        ProgramsHost.Children.Clear();
 
         // Day 0 asks for the rolling window; any other day asks for the
         // whole day starting at its midnight.
@@ -105,6 +115,11 @@ public sealed partial class GuidePage : Page
                 DayStartUtc(day), ct: default)
             : await App.Services.Api.GuideAsync(App.Services.DeviceKey, 4, 4, 160,
                 ct: default);
+        // A day picked meanwhile has its own load under way, so this result is dropped.
+        if (day != GuideDay)
+        {
+            return;
+        }
         // The spinner is cleared before the result is checked, so it also stops on failure.
         Busy.IsActive = false;
 
@@ -143,9 +158,6 @@ public sealed partial class GuidePage : Page
         // 900px.
         var windowMinutes = Math.Max(60, (day > 0 ? 24 : guide.ViewportHours) * 60);
         BuildRuler(windowMinutes);
-
-        LabelsHost.Children.Clear();
-        ProgramsHost.Children.Clear();
 
         // One row per channel: a label plus a row of programmes positioned
         // by time.
@@ -302,6 +314,11 @@ public sealed partial class GuidePage : Page
         // hour.
         var result = await App.Services.Api.EntriesAsync(App.Services.DeviceKey, 0, 500, "live",
             null, null, false, dayOffset, hour, false);
+        // A day or hour picked meanwhile has its own request under way, so this reply is dropped.
+        if (dayOffset != DayPicker.SelectedIndex || hour != HourPicker.SelectedIndex)
+        {
+            return;
+        }
         Busy.IsActive = false;
 
         if (!result.IsSuccess || result.Data is null)

@@ -13,6 +13,8 @@ public sealed partial class SearchPage : Page
     /// Type-ahead waits for 400 ms with no typing. Each keystroke restarts the timer.
     /// </summary>
     private readonly DispatcherTimer _typeDebounce = new() { Interval = TimeSpan.FromMilliseconds(400) };
+    // Counts the searches started; only the newest one's reply is shown.
+    private int _searchCount;
 
     public SearchPage()
     {
@@ -80,7 +82,10 @@ public sealed partial class SearchPage : Page
         // results behind it.
         ResultsGrid.ItemsSource = null;
 
+        var search = ++_searchCount;
         var res = await App.Services.Api.EntriesAsync(App.Services.DeviceKey, query: term, size: 100, collapse: true);
+        // A newer search started meanwhile owns the grid and the spinner, so this reply is dropped.
+        if (search != _searchCount) return;
         Busy.IsActive = false;
 
         if (!res.IsSuccess || res.Data is null)
