@@ -42,6 +42,7 @@ public sealed partial class DetailsPage : Page
 
         TitleText.Text = entry.DisplayTitle;
         GroupText.Text = entry.GroupTitle ?? string.Empty;
+        MetaText.Text = string.Empty;
         PlayLabel.Text = entry.HasResume ? "Resume" : "Play";
 
         if (System.Uri.TryCreate(entry.TvgLogo, System.UriKind.Absolute, out var poster))
@@ -52,7 +53,8 @@ public sealed partial class DetailsPage : Page
         SetFavoriteUi(FavoriteState.IsFavorite(App.Services.CachedHome, entry, App.Services.FavoriteOverrides));
 
         var lookup = await App.Services.Api.MetadataLookupAsync(App.Services.DeviceKey, entry.DisplayTitle, entry.Kind);
-        if (lookup.IsSuccess && lookup.Data is { Available: true } meta)
+        // A lookup that ends after another title has opened is dropped.
+        if (lookup.IsSuccess && lookup.Data is { Available: true } meta && _entry == entry)
         {
             MetaText.Text = string.Join("  ·  ", new[]
             {
@@ -124,7 +126,7 @@ public sealed partial class DetailsPage : Page
             {
                 // Unchecking the active version re-checks it, so clicking the selected button
                 // never leaves the group with no selection.
-                if (_activeVariant?.Id == ((EntryItem)button.Tag).Id) button.IsChecked = true;
+                if ((_activeVariant ?? _entry)?.Id == ((EntryItem)button.Tag).Id) button.IsChecked = true;
             };
             VersionButtons.Children.Add(button);
         }

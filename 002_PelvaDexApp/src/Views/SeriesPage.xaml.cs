@@ -66,7 +66,7 @@ public sealed partial class SeriesPage : Page
             UpNextLabel.Text = _upNext.HasResume ? $"Resume {_upNext.EpisodeBadge}" : $"Continue {_upNext.EpisodeBadge}";
         }
 
-        var startSeason = _upNext?.SeasonNumber ?? seasons.First();
+        var startSeason = _upNext is null ? seasons.First() : _upNext.SeasonNumber ?? 1;
         // IndexOf gives -1 when the season is absent, and Max clamps that to the first season.
         // Setting SelectedIndex raises OnSeasonChanged, which fills EpisodeList.
         SeasonPicker.SelectedIndex = Math.Max(0, seasons.IndexOf(startSeason));
