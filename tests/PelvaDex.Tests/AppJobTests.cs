@@ -188,23 +188,11 @@ public sealed class AppJobTests : IClassFixture<PairedApp>
     }
 
     [Fact]
-    public async Task SearchEnterSearchesAndRecordsTheTerm()
-    {
-        await Open(SearchY);
-        await _app.Click(600, 41);
-        await _app.Type("road");
-        var searches = _app.Requests("q=road");
-        await _app.Key("Return");
-
-        await _app.Answered("q=road", searches);
-        Assert.Equal("road", _app.Setting("recent_searches"));
-    }
-
-    [Fact]
     public async Task SearchShowsTheNewestTermWhenAnEarlierAnswerComesLate()
     {
         await Open(SearchY);
         await _app.Click(600, 41);
+        var harbor = _app.Requests("metadata/lookup?name=Harbor");
         _app.Slow = "q=harbor";
         await _app.Key("ctrl+a");
         await _app.Type("harbor");
@@ -216,7 +204,20 @@ public sealed class AppJobTests : IClassFixture<PairedApp>
 
         await _app.Click(389, 103);
         await _app.Answered("metadata/lookup?name=Quick%20Fix");
-        Assert.Equal(0, _app.Requests("metadata/lookup?name=Harbor"));
+        Assert.Equal(harbor, _app.Requests("metadata/lookup?name=Harbor"));
+    }
+
+    [Fact]
+    public async Task SearchEnterSearchesAndRecordsTheTerm()
+    {
+        await Open(SearchY);
+        await _app.Click(600, 41);
+        await _app.Type("road");
+        var searches = _app.Requests("q=road");
+        await _app.Key("Return");
+
+        await _app.Answered("q=road", searches);
+        Assert.Equal("road", _app.Setting("recent_searches"));
     }
 
     [Fact]

@@ -125,7 +125,7 @@ public sealed class AppRun : IDisposable
     private async Task Relay(HttpListenerContext context)
     {
         var target = context.Request.RawUrl!;
-        if (Slow is { } slow && target.Contains(slow)) await Task.Delay(TimeSpan.FromSeconds(5));
+        if (Slow is { } slow && target.Contains(slow)) await Task.Delay(TimeSpan.FromSeconds(6));
         using var request = new HttpRequestMessage(new HttpMethod(context.Request.HttpMethod), BaseUrl + target);
         request.Headers.TryAddWithoutValidation("X-Api-Token", context.Request.Headers["X-Api-Token"]);
         if (context.Request.HasEntityBody)
