@@ -87,9 +87,14 @@ public sealed class AppRun : IDisposable
         }
 
         var port = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-        port.Start();
-        BaseUrl = $"http://127.0.0.1:{((IPEndPoint)port.LocalEndpoint).Port}";
-        port.Stop();
+        string FreeUrl()
+        {
+            port.Start();
+            var url = $"http://127.0.0.1:{((IPEndPoint)port.LocalEndpoint).Port}";
+            port.Stop();
+            return url;
+        }
+        BaseUrl = FreeUrl();
         Start("dotnet", Path.Combine("bin", config, "net10.0", "PelvaDex.Backend.dll"), backend, new Dictionary<string, string?>
         {
             ["PELVADEX_API_TOKEN"] = AppToken,
@@ -103,9 +108,7 @@ public sealed class AppRun : IDisposable
         await Eventually("Xvfb", () => { lock (displayOut) _display = displayOut.ToString().Trim(); return _display.Length > 0; });
 
         await Eventually("the stand-in", () => { lock (_serverLog) return _serverLog.ToString().Contains("Now listening"); });
-        port.Start();
-        var line = $"http://127.0.0.1:{((IPEndPoint)port.LocalEndpoint).Port}";
-        port.Stop();
+        var line = FreeUrl();
         _line.Prefixes.Add(line + "/");
         _line.Start();
         _ = Task.Run(async () => { while (true) _ = Relay(await _line.GetContextAsync()); });
