@@ -1,7 +1,7 @@
-// Stand-in for FFmpegInteropX, a Windows-native FFmpeg component (001_ABI holds only its generated
-// interop) that cannot be had here. It has only the members the player calls and does no demuxing
-// of its own: it hands the URI on to the platform's MediaSource and MediaPlaybackItem, whose media
-// engine opens every container here.
+// Stand-in for FFmpegInteropX, a Windows-native FFmpeg component (the ABI folder holds only its
+// generated interop) that cannot be had here. It has only the members the player calls and does no
+// demuxing of its own: it hands the URI on to the platform's MediaSource and MediaPlaybackItem, whose
+// media engine opens every container here.
 using Windows.Media.Core;
 using Windows.Media.Playback;
 

@@ -113,7 +113,7 @@ public sealed class AppRun : IDisposable
         _line.Start();
         _ = Task.Run(async () => { while (true) _ = Relay(await _line.GetContextAsync()); });
         Directory.CreateDirectory(Home);
-        Start("dotnet", Path.Combine("bin", config, "net10.0-desktop", "PelvaDex.App.dll"), Path.Combine(_root, "002_PelvaDexApp"), new Dictionary<string, string?>
+        Start("dotnet", Path.Combine("bin", config, "net10.0-desktop", "PelvaDex.App.dll"), Path.Combine(_root, "PelvaDex.App"), new Dictionary<string, string?>
         {
             ["DISPLAY"] = ":" + _display,
             ["HOME"] = Home,
