@@ -5,7 +5,7 @@ using PelvaDex.Core.Storage;
 namespace PelvaDex.App.Services;
 
 /// <summary>
-/// Windows secret protection (design.md 3): the device token is DPAPI-protected
+/// Windows secret protection: the device token is DPAPI-protected
 /// with current-user scope, so the stored blob is useless on another account or
 /// machine.
 /// </summary>

@@ -8,9 +8,9 @@ namespace PelvaDex.App.Services;
 /// <summary>
 /// A catalog category can hold tens of thousands of entries. Materialising that
 /// many EntryItems up front costs on the order of 100 MB and can crash the App,
-/// so the UI asks for a screenful at a time as the user scrolls (design.md
-/// 5.8). The loader owns the pagination cursor; this type only asks for the next
-/// page and appends whatever comes back.
+/// so the UI asks for a screenful at a time as the user scrolls. The loader
+/// owns the pagination cursor; this type only asks for the next page and
+/// appends whatever comes back.
 /// </summary>
 public sealed class IncrementalEntryCollection : System.Collections.ObjectModel.ObservableCollection<EntryItem>,
     ISupportIncrementalLoading

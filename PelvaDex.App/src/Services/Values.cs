@@ -5,9 +5,8 @@ using Microsoft.UI.Xaml.Media.Imaging;
 namespace PelvaDex.App.Services;
 
 /// <summary>
-/// XAML value converters. Covers are remote URLs that can be malformed (the
-/// same defensive rule as design.md 5.8: relative, protocol-relative and
-/// blank all fall through to no image).
+/// XAML value converters. Covers are remote URLs that can be malformed
+/// (relative, protocol-relative and blank all fall through to no image).
 /// </summary>
 public sealed class BoolToVisibilityConverter : IValueConverter
 {
