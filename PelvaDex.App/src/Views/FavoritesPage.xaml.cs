@@ -105,12 +105,12 @@ public sealed partial class FavoritesPage : Page
             SeriesTitle = entry.SeriesTitle,
             Favorite = false,
         });
-        if (result.IsSuccess && result.Data is { } createdOrClosed)
+        if (result.IsSuccess && result.Data is { } toggled)
         {
             // Records the server's reply under the entry's favorite key so other views see the
             // removal without a reload; entries with no key (KeyFor returns null) get no override.
             var key = FavoriteState.KeyFor(entry);
-            if (key is not null) App.Services.FavoriteOverrides[key] = createdOrClosed.Favorite;
+            if (key is not null) App.Services.FavoriteOverrides[key] = toggled.Favorite;
         }
         else await LoadAsync();   // the request failed: reload
     }

@@ -268,7 +268,7 @@ public sealed partial class GuidePage : Page
         }
         // A programme counts as catch-up only once its end time has passed. One still running, or
         // with an unparsable end, plays live.
-        var isCatchUp = (ParseUtc(programme.ProgramEndAt) is { } s && s < DateTimeOffset.UtcNow);
+        var isCatchUp = (ParseUtc(programme.ProgramEndAt) is { } end && end < DateTimeOffset.UtcNow);
         Nav.Play(new PlaybackRequest { Entry = programme, IsCatchUp = isCatchUp });
     }
 
@@ -404,8 +404,8 @@ public sealed partial class GuidePage : Page
         // Strings without an offset are read as UTC. Null or unparsable input yields null rather
         // than throwing.
         return DateTimeOffset.TryParse(value, CultureInfo.InvariantCulture,
-            DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var value2)
-            ? value2
+            DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var parsed)
+            ? parsed
             : null;
     }
 }
