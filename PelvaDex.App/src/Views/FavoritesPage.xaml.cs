@@ -75,7 +75,7 @@ public sealed partial class FavoritesPage : Page
         remove.Click += async (_, _) => await RemoveAsync(entry);
 
         var flyout = new MenuFlyout { Items = { remove } };
-        flyout.ShowAt((UIElement)FavoritesGrid, e.GetPosition((UIElement)FavoritesGrid));
+        flyout.ShowAt(FavoritesGrid, e.GetPosition(FavoritesGrid));
     }
 
     // Removes the entry from the grid at once, then sends the toggle with favorite=false.

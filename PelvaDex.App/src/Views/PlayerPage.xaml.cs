@@ -630,14 +630,13 @@ public sealed partial class PlayerPage : Page
         QualityButton.Visibility = _adaptiveSource == null ? Visibility.Collapsed : Visibility.Visible;
         if (_adaptiveSource == null) return;
         var current = App.Services.Settings.VideoQualityCap();
-        foreach (var (label, height, bps) in QualitySteps)
+        foreach (var (label, height, _) in QualitySteps)
         {
-            var step = height;
-            var item = new ToggleMenuFlyoutItem { Text = label, IsChecked = current == step };
+            var item = new ToggleMenuFlyoutItem { Text = label, IsChecked = current == height };
             item.Click += (_, _) =>
             {
-                App.Services.Settings.SetVideoQualityCap(step);
-                ApplyQualityCap(step);
+                App.Services.Settings.SetVideoQualityCap(height);
+                ApplyQualityCap(height);
                 BuildQualityMenu();
             };
             QualityFlyout.Items.Add(item);
@@ -659,7 +658,6 @@ public sealed partial class PlayerPage : Page
         SpeedFlyout.Items.Clear();
         foreach (var rate in Speeds)
         {
-            var value = rate;
             var item = new ToggleMenuFlyoutItem
             {
                 Text = $"{rate:0.##}x",
@@ -667,7 +665,7 @@ public sealed partial class PlayerPage : Page
             };
             item.Click += (_, _) =>
             {
-                if (_player != null) _player.PlaybackSession.PlaybackRate = value;
+                if (_player != null) _player.PlaybackSession.PlaybackRate = rate;
                 BuildSpeedMenu();
             };
             SpeedFlyout.Items.Add(item);
@@ -683,13 +681,12 @@ public sealed partial class PlayerPage : Page
         SleepFlyout.Items.Add(off);
         foreach (var minutes in SleepSteps)
         {
-            var value = minutes;
-            var item = new ToggleMenuFlyoutItem { Text = $"{value} min", IsChecked = _sleepChoiceMinutes == value };
+            var item = new ToggleMenuFlyoutItem { Text = $"{minutes} min", IsChecked = _sleepChoiceMinutes == minutes };
             item.Click += (_, _) =>
             {
-                _sleepChoiceMinutes = value;
+                _sleepChoiceMinutes = minutes;
                 // Measured in UTC so that clock-zone changes cannot shift the deadline.
-                _sleepAt = DateTime.UtcNow.AddMinutes(value);
+                _sleepAt = DateTime.UtcNow.AddMinutes(minutes);
                 BuildSleepMenu();
             };
             SleepFlyout.Items.Add(item);

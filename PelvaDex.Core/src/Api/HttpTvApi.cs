@@ -211,13 +211,9 @@ public sealed class HttpTvApi : ITvApi
 
     private Task<ApiResult<T>> SendRawAsync<T>(HttpMethod method, string path, string payload, bool bootstrap, CancellationToken ct)
     {
-        return ExecuteAsync<T>(bootstrap, () =>
+        return ExecuteAsync<T>(bootstrap, () => new HttpRequestMessage(method, BuildUrl(path, null))
         {
-            var request = new HttpRequestMessage(method, BuildUrl(path, null))
-            {
-                Content = new StringContent(payload, Encoding.UTF8, "application/json"),
-            };
-            return request;
+            Content = new StringContent(payload, Encoding.UTF8, "application/json"),
         }, ct);
     }
 
