@@ -39,7 +39,7 @@ public sealed partial class FavoritesPage : Page
 
         // A missing "favorites" section is treated as an empty list, so the empty message shows
         // instead of an error.
-        var favorites = home.Sections.FirstOrDefault(s => s.Kind == "favorites")?.Items
+        var favorites = home.Sections.FirstOrDefault(s => s.Kind == SectionKinds.Favorites)?.Items
                         ?? Array.Empty<EntryItem>();
         FavoritesGrid.ItemsSource = favorites;
 

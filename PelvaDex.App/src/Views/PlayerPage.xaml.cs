@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using FFmpegInteropX;
 using PelvaDex.App.Services;
 using PelvaDex.Core.Api;
+using PelvaDex.Core.Storage;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
@@ -549,7 +550,7 @@ public sealed partial class PlayerPage : Page
         {
             SetSubtitleTrack(null);
             // The empty string is the stored marker for subtitles explicitly turned off.
-            App.Services.Settings.SetSubtitlePreference("");
+            App.Services.Settings.SetSubtitlePreference(SettingsStore.SubtitlesOff);
             BuildSubtitleMenu();
         };
         SubtitleFlyout.Items.Add(offItem);
@@ -607,7 +608,7 @@ public sealed partial class PlayerPage : Page
         // The preference has three states: null means never chosen, "" means explicitly off, and
         // anything else is a language prefix.
         if (preferred == null) return; // never chosen: follow the title's default track
-        if (preferred == "")
+        if (preferred == SettingsStore.SubtitlesOff)
         {
             SetSubtitleTrack(null); // off
             return;

@@ -6,6 +6,7 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Navigation;
 using PelvaDex.App.Services;
+using PelvaDex.Core.Api;
 using PelvaDex.Core.Domain;
 
 namespace PelvaDex.App.Views;
@@ -115,12 +116,12 @@ public sealed partial class SettingsPage : Page
                 // A failed or empty poll is not final; the loop keeps trying until the attempts
                 // run out, so a brief network error does not end the refresh.
                 if (!poll.IsSuccess || poll.Data is not { } job) continue;
-                if (job.State == "SUCCEEDED")
+                if (job.State == IngestStates.Succeeded)
                 {
                     FinishRefresh(job.Inserted is { } inserted ? $"Done - {inserted:N0} entries imported." : "Done.");
                     return;
                 }
-                if (job.State == "FAILED")
+                if (job.State == IngestStates.Failed)
                 {
                     FinishRefresh(job.Message ?? "Refresh failed.");
                     return;

@@ -28,7 +28,7 @@ public static class FavoriteState
         if (key is not null && sessionOverrides is not null && sessionOverrides.TryGetValue(key, out var o))
             return o;
 
-        var fav = home?.Sections.FirstOrDefault(s => s.Kind == "favorites")?.Items;
+        var fav = home?.Sections.FirstOrDefault(s => s.Kind == SectionKinds.Favorites)?.Items;
         // Matches on id or on a non-empty series key, so any episode of a favorited series counts.
         return fav is not null && fav.Any(i =>
             (entry.Id is { } eid && i.Id == eid)

@@ -95,7 +95,7 @@ public sealed class SettingsStore
         _store.Set(KeyDeviceToken, string.IsNullOrWhiteSpace(token) ? null : _protector.Protect(token));
 
     /// <summary>Max video height in pixels (0 = no cap).</summary>
-    public int VideoQualityCap() => int.TryParse(_store.Get(KeyVideoQualityCap), out var v) ? Math.Max(v, 0) : NoQualityCap;
+    public int VideoQualityCap() => int.TryParse(_store.Get(KeyVideoQualityCap), out var v) ? Math.Max(v, NoQualityCap) : NoQualityCap;
 
     /// <summary>Cap the playback resolution to <paramref name="heightPx"/> (0 = no cap).</summary>
     public void SetVideoQualityCap(int heightPx) => _store.Set(KeyVideoQualityCap, Math.Max(heightPx, NoQualityCap).ToString());
