@@ -1,5 +1,3 @@
-#nullable enable
-
 namespace PelvaDex.Core.Api;
 
 public sealed record PairingCodeResponse
