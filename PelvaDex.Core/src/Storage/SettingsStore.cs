@@ -5,7 +5,7 @@ namespace PelvaDex.Core.Storage;
 
 /// <summary>
 /// Persistent, user-visible app settings for the Windows player, on top of an <see cref="IKeyValueStore"/>.
-/// Holds the things that must survive a restart: recent searches, the Xtream device token, the
+/// Holds the things that must survive a restart: recent searches, the device token, the
 /// last-played/live-resume state, window placement, and the identity fallback. Optional viewer preferences
 /// (quality cap, audio/subtitle) round out the player settings.
 /// </summary>
@@ -78,7 +78,7 @@ public sealed class SettingsStore
     /// <summary>Drop all recorded searches.</summary>
     public void ClearRecentSearches() => _store.Set(KeyRecentSearches, null);
 
-    /// <summary>The Xtream device token for this install, or <c>null</c> if not registered. Stored through the secret protector.</summary>
+    /// <summary>The device token for this install, or <c>null</c> if not registered. Stored through the secret protector.</summary>
     public string? DeviceToken()
     {
         var stored = _store.Get(KeyDeviceToken);
@@ -90,7 +90,7 @@ public sealed class SettingsStore
         return string.IsNullOrWhiteSpace(plain) ? null : plain;
     }
 
-    /// <summary>Persist the Xtream device token protected at rest, or clear it when <c>null</c>/blank.</summary>
+    /// <summary>Persist the device token protected at rest, or clear it when <c>null</c>/blank.</summary>
     public void SetDeviceToken(string? token) =>
         _store.Set(KeyDeviceToken, string.IsNullOrWhiteSpace(token) ? null : _protector.Protect(token));
 
